@@ -42,10 +42,8 @@ namespace Tagger
                 {
                     string key = "";
                     string val = "";
-                    // Splitting on every '=' means a value that itself contains '=' yields more
-                    // than two parts and the value is dropped, leaving the key with an empty
-                    // value.
-                    string[] split = arg.Split('=');
+                    // Splitting at the first '=' only keeps any further '=' in the value.
+                    string[] split = arg.Split(new char[] { '=' }, 2);
                     key = split[0];
                     if (split.Length == 2)
                     {
@@ -393,9 +391,9 @@ namespace Tagger
                         Console.WriteLine("PT-Artist: " + mFile.Tag.Artists[0]);
                     }
                     if (mFile.Tag.Album != null)
-                        Console.WriteLine("PT-Album: " + file + mFile.Tag.Album);
+                        Console.WriteLine("PT-Album: " + mFile.Tag.Album);
                     if (mFile.Tag.Genres != null && mFile.Tag.Genres.Length > 0)
-                        Console.WriteLine("PT-Genre: " + file + mFile.Tag.Genres[0]);
+                        Console.WriteLine("PT-Genre: " + mFile.Tag.Genres[0]);
                 }
                 else
                 {

@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Tagger.Tests
+{
+    /// <summary>
+    /// Runs the built program as a separate process, the way a user does (Main calls
+    /// Environment.Exit), on copies of the audio files under tests/data.
+    /// </summary>
+    public class ProgramTests
+    {
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+
+        internal static string Copy(string name, string newName = null)
+        {
+            string dir = Directory.CreateTempSubdirectory("tagger").FullName;
+            string path = Path.Combine(dir, newName ?? name);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", name), path);
+            return path;
+        }
+
+        static (int exit, string output) Run(params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Tagger.dll"));
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["PATH"] = Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return (p.ExitCode, output);
+            }
+        }
+
+        [Fact]
+        public void NoArgumentsPrintsHelp()
+        {
+            var (exit, output) = Run();
+            Assert.Equal(0, exit);
+            Assert.Contains("Tagger file=PATH key=value", output);
+        }
+
+        [Fact]
+        public void SetsTagsAndPrintsResult()
+        {
+            string mp3 = Copy("song.mp3");
+            var (exit, output) = Run("file=" + mp3, "verbose", "title=T", "album=A", "year=2001", "track=3",
+                "performers=P1,P2", "genres=Rock", "comment=a=b", "encodingtool=x");
+            Assert.Equal(0, exit);
+            Assert.Contains("Setting tag title to T", output);
+            Assert.Contains("Updated tags for file " + mp3, output);
+            Assert.Contains("PT-FinalFile: " + mp3 + "\n", output);
+            Assert.Contains("PT-Song: T\nPT-Artist: P1\nPT-Album: A\nPT-Genre: Rock\n", output);
+            TagLib.Tag tag = TagLib.File.Create(mp3).Tag;
+            Assert.Equal(("T", "A", 2001u, 3u, "a=b"), (tag.Title, tag.Album, tag.Year, tag.Track, tag.Comment));
+            Assert.Equal(new[] { "P1", "P2" }, tag.Performers);
+            Assert.Equal(new[] { "Rock" }, tag.Genres);
+        }
+
+        [Fact]
+        public void ArgumentAndFileErrorsPrintErr()
+        {
+            string mp3 = Copy("song.mp3");
+            string text = Path.ChangeExtension(mp3, ".txt");
+            File.WriteAllText(text, "not audio");
+            byte[] before = File.ReadAllBytes(mp3);
+
+            Assert.Equal((0, "ERR: Must pass file name.\n\n"), Run("title=T"));
+            Assert.Equal((0, "ERR: Nothing to do.\n\n"), Run("file=" + mp3, "verbose"));
+            Assert.Contains("ERR: File not found: " + mp3 + "x", Run("file=" + mp3 + "x", "title=T").output);
+            Assert.Equal((0, "ERR: Error opening " + text + ".\n"), Run("file=" + text, "title=T"));
+
+            var (exit, output) = Run("file=" + mp3, "title=T", "Album=A");
+            Assert.Equal(1, exit);
+            Assert.Contains("ERR: Unknown command: Album", output);
+            Assert.Equal(before, File.ReadAllBytes(mp3));
+
+            Assert.Equal(3, Run("file=" + mp3, "pictures=" + mp3 + "x").exit);
+            Assert.Equal(before, File.ReadAllBytes(mp3));
+        }
+    }
+}
