@@ -34,6 +34,10 @@ namespace Tagger
             bool updateByTags = false;
             bool convertM4A = false, fileDetectByType = false;
 
+            // ID3v2.4 keeps a '/' inside a value such as "AC/DC"; TagLib reads it as a separator
+            // in ID3v2.3, its default.
+            TagLib.Id3v2.Tag.DefaultVersion = 4;
+            TagLib.Id3v2.Tag.ForceDefaultVersion = true;
             try
             {
                 if (args.Length == 0)
@@ -212,9 +216,10 @@ namespace Tagger
                         case "musicbrainzreleasecountry":
                             mFile.Tag.MusicBrainzReleaseCountry = kvPair.Value;
                             continue;
-                        // Each entry is path~type; the type name must match a GetPictureType case
-                        // exactly or the picture keeps TagLib's default type. Every listed image
-                        // replaces all existing pictures on the file.
+                        // Each entry is path~type or path~filetype~type; the type, always the last
+                        // field, must match a GetPictureType case exactly or the picture keeps
+                        // TagLib's default type. Every listed image replaces all existing pictures
+                        // on the file.
                         case "pictures": //file1~filetype~type,file2~filetype~type,file3~filetype~type
                             stringSplit = kvPair.Value.Split(',');
                             Picture[] picArt = new Picture[stringSplit.Length];
@@ -229,7 +234,7 @@ namespace Tagger
                                 if (myFile.Length > 1)
                                 {
                                     TagLib.PictureType ePic = TagLib.PictureType.Artist;
-                                    if (GetPictureType(myFile[1], ref ePic))
+                                    if (GetPictureType(myFile[myFile.Length - 1], ref ePic))
                                     {
                                         picArt[iArtCount].Type = ePic;
                                     }
@@ -358,6 +363,7 @@ namespace Tagger
                 {
                     //Make sure all changes are flushed to the file before attempting to rename off the file content.
                     mFile.Save();
+                    mFile = TagLib.File.Create(file, TagLib.ReadStyle.Average); // see FileDetect
                     string sBandname;
                     string sSongName;
                     string tempFile;
@@ -498,7 +504,12 @@ namespace Tagger
         {
             bool bRetVal = false;
             if (file != null)
+            {
                 file.Save();
+                // TagLib's MP4 writer corrupts a file saved twice through one object, and the
+                // caller saves again.
+                file = TagLib.File.Create(sFile, TagLib.ReadStyle.Average);
+            }
             string sMime;
             if (TaggerUtil.RenameByFileType(sFile, out sMime, out sNewFileName))
             {

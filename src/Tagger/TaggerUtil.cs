@@ -36,11 +36,12 @@ namespace Tagger
         {
             listMimeTypes = new List<MimeTypes>()  
             {
-                new MimeTypes() { MimeType = "taglib/mp3", Extension = ".mp3"},
                 new MimeTypes() { MimeType = "taglib/m4a", Extension = ".m4a"},
                 new MimeTypes() { MimeType = "taglib/wma", Extension = ".wma"},
                 new MimeTypes() { MimeType = "taglib/wma", Extension = ".wma"},
-                new MimeTypes() { MimeType = "taglib/ogg", Extension = ".ogg"}
+                new MimeTypes() { MimeType = "taglib/ogg", Extension = ".ogg"},
+                // Last: TagLib's MPEG reader also opens other types' content.
+                new MimeTypes() { MimeType = "taglib/mp3", Extension = ".mp3"}
             };
         }
 
@@ -76,7 +77,7 @@ namespace Tagger
 
         /// <summary>
         /// Renames to "performer - title" plus the old extension in the same folder. Both tags must
-        /// be non-empty or nothing is renamed; bHadTags is never set true here.
+        /// be non-empty or nothing is renamed; bHadTags tells whether they were.
         /// </summary>
         public static bool RenameByInteralTag(string sFileName, out string sBandName, out string sSongName, out string sNewFileName, out bool bHadTags)
         {
@@ -98,6 +99,7 @@ namespace Tagger
                     sSongName = file.Tag.Title;
                     if (sBandName != null && sSongName != null && sBandName != "" && sSongName != "")
                     {
+                        bHadTags = true;
                         sNewFileName = "";
                         string sTemp = sFileName;
                         // Backslash is preferred; forward slash is only used when the path has no

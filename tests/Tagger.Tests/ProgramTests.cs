@@ -82,5 +82,66 @@ namespace Tagger.Tests
             Assert.Equal(3, Run("file=" + mp3, "pictures=" + mp3 + "x").exit);
             Assert.Equal(before, File.ReadAllBytes(mp3));
         }
+
+        [Fact]
+        public void PicturesTakeTheTypeFromTheLastField()
+        {
+            string mp3 = Copy("song.mp3");
+            string dir = Path.GetDirectoryName(mp3);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "back.png"), Path.Combine(dir, "back.png"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "front.png"), Path.Combine(dir, "front.png"));
+            Assert.Equal(0, Run("file=" + mp3, "pictures=" + dir + "/back.png~image/png~BackCover," + dir + "/front.png~FrontCover").exit);
+            TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
+            Assert.Equal(new[] { TagLib.PictureType.BackCover, TagLib.PictureType.FrontCover }, Array.ConvertAll(pictures, p => p.Type));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "front.png")), pictures[1].Data.Data);
+        }
+
+        [Fact]
+        public void FileDetectFixesTheExtensionFromTheContent()
+        {
+            foreach (string name in new[] { "song.mp3", "song.m4a" })
+            {
+                string dat = Copy(name, "song.dat");
+                Assert.Contains("PT-FinalFile: " + Path.ChangeExtension(dat, Path.GetExtension(name)), Run("file=" + dat, "filedetect").output);
+                Assert.False(File.Exists(dat));
+            }
+            string m4a = Copy("song.m4a");
+            Assert.Contains("PT-FinalFile: " + m4a + "\n", Run("file=" + m4a, "filedetect").output);
+            Assert.False(TagLib.File.Create(m4a).PossiblyCorrupt);
+        }
+
+        [Fact]
+        public void TagDetectRenamesToPerformerAndTitle()
+        {
+            string mp3 = Copy("song.mp3", "x.mp3");
+            string renamed = Path.Combine(Path.GetDirectoryName(mp3), "ACDC - TNT.mp3");
+            var (exit, output) = Run("file=" + mp3, "performers=AC/DC", "title=T.N.T.", "tagdetect");
+            Assert.Equal(0, exit);
+            Assert.Contains("Renamed by internal tags\nPT-FinalFile: " + renamed + "\n", output);
+            Assert.False(File.Exists(mp3));
+        }
+
+        [Fact]
+        public void ConvertM4AGivesAnMp3WithTheTags()
+        {
+            string m4a = Copy("song.m4a");
+            string mp3 = Path.ChangeExtension(m4a, ".mp3");
+            var (exit, output) = Run("file=" + m4a, "convertm4a", "title=T", "performers=P");
+            Assert.Equal(0, exit);
+            Assert.Contains("Convert M4A", output);
+            TagLib.Tag tag = TagLib.File.Create(mp3).Tag;
+            Assert.Equal(("T", "P"), (tag.Title, tag.FirstPerformer));
+        }
+
+        [Fact]
+        public void AddArtOnlyAddsToAFileWithNone()
+        {
+            string mp3 = Copy("song.mp3");
+            string front = Path.Combine(AppContext.BaseDirectory, "data", "front.png");
+            Assert.True(TaggerUtil.AddArt(mp3, front));
+            Assert.False(TaggerUtil.AddArt(mp3, File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "back.png"))));
+            TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
+            Assert.Equal(File.ReadAllBytes(front), Assert.Single(pictures).Data.Data);
+        }
     }
 }
