@@ -143,5 +143,34 @@ namespace Tagger.Tests
             TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
             Assert.Equal(File.ReadAllBytes(front), Assert.Single(pictures).Data.Data);
         }
+
+        [Fact]
+        public void FingerprintIdentifiesAListedSong()
+        {
+            string mp3 = Copy("song.mp3");
+            Run("file=" + mp3, "title=Other", "album=B", "genres=Jazz");
+            var (exit, output) = Run("file=" + mp3, "fingerprint");
+            Assert.Equal(0, exit);
+            Assert.Contains("ID'd by fingerprint\nPT-FinalFile: " + mp3 + "\nPT-Song: Sine of the Times\nPT-Artist: The Test Tones\n" +
+                "PT-Album: Test Pattern\nPT-Genre: Electronic\n", output);
+            TagLib.Tag tag = TagLib.File.Create(mp3).Tag;
+            Assert.Equal(("Sine of the Times", "The Test Tones", "Test Pattern", "Electronic", "B000TEST01", "c2e5a8f1-3b6d-4e9a-8c7f-0d1e2f3a4b5c"),
+                (tag.Title, tag.FirstPerformer, tag.Album, tag.FirstGenre, tag.AmazonId, tag.MusicBrainzTrackId));
+        }
+
+        [Fact]
+        public void FingerprintLeavesAnUnlistedSongAsItWas()
+        {
+            string mp3 = Copy("song.mp3");
+            byte[] audio = File.ReadAllBytes(mp3);
+            audio[audio.Length - 1] ^= 1;
+            File.WriteAllBytes(mp3, audio);
+            Run("file=" + mp3, "title=Keep");
+            byte[] before = File.ReadAllBytes(mp3);
+            var (exit, output) = Run("file=" + mp3, "fingerprint");
+            Assert.Equal(0, exit);
+            Assert.DoesNotContain("ID'd", output);
+            Assert.Equal(before, File.ReadAllBytes(mp3));
+        }
     }
 }
