@@ -11,13 +11,14 @@ namespace Tagger.Tests
     /// </summary>
     public class ProgramTests
     {
+        static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
         static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
 
-        internal static string Copy(string name, string newName = null)
+        static string Copy(string name, string newName = null)
         {
             string dir = Directory.CreateTempSubdirectory("tagger").FullName;
             string path = Path.Combine(dir, newName ?? name);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", name), path);
+            File.Copy(Path.Combine(Data, name), path);
             return path;
         }
 
@@ -87,13 +88,10 @@ namespace Tagger.Tests
         public void PicturesTakeTheTypeFromTheLastField()
         {
             string mp3 = Copy("song.mp3");
-            string dir = Path.GetDirectoryName(mp3);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "back.png"), Path.Combine(dir, "back.png"));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "front.png"), Path.Combine(dir, "front.png"));
-            Assert.Equal(0, Run("file=" + mp3, "pictures=" + dir + "/back.png~image/png~BackCover," + dir + "/front.png~FrontCover").exit);
+            Assert.Equal(0, Run("file=" + mp3, "pictures=" + Data + "/back.png~image/png~BackCover," + Data + "/front.png~FrontCover").exit);
             TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
             Assert.Equal(new[] { TagLib.PictureType.BackCover, TagLib.PictureType.FrontCover }, Array.ConvertAll(pictures, p => p.Type));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "front.png")), pictures[1].Data.Data);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "front.png")), pictures[1].Data.Data);
         }
 
         [Fact]
@@ -137,9 +135,9 @@ namespace Tagger.Tests
         public void AddArtOnlyAddsToAFileWithNone()
         {
             string mp3 = Copy("song.mp3");
-            string front = Path.Combine(AppContext.BaseDirectory, "data", "front.png");
+            string front = Path.Combine(Data, "front.png");
             Assert.True(TaggerUtil.AddArt(mp3, front));
-            Assert.False(TaggerUtil.AddArt(mp3, File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "back.png"))));
+            Assert.False(TaggerUtil.AddArt(mp3, File.ReadAllBytes(Path.Combine(Data, "back.png"))));
             TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
             Assert.Equal(File.ReadAllBytes(front), Assert.Single(pictures).Data.Data);
         }
