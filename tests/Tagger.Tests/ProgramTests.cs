@@ -72,7 +72,7 @@ namespace Tagger.Tests
 
             Assert.Equal((0, "ERR: Must pass file name.\n\n"), Run("title=T"));
             Assert.Equal((0, "ERR: Nothing to do.\n\n"), Run("file=" + mp3, "verbose"));
-            Assert.Contains("ERR: File not found: " + mp3 + "x", Run("file=" + mp3 + "x", "title=T").output);
+            Assert.Equal((0, "ERR: File not found: " + mp3 + "x\nError opening " + mp3 + "x.\n"), Run("file=" + mp3 + "x", "title=T"));
             Assert.Equal((0, "ERR: Error opening " + text + ".\n"), Run("file=" + text, "title=T"));
 
             var (exit, output) = Run("file=" + mp3, "title=T", "Album=A");
