@@ -139,7 +139,7 @@ namespace Tagger
         public static bool AddArt(string sFileName, string sArtFile)
         {
             System.IO.MemoryStream memStream = new System.IO.MemoryStream();
-            System.IO.FileStream fStreamArt = System.IO.File.Open(sArtFile, System.IO.FileMode.Open);
+            System.IO.FileStream fStreamArt = System.IO.File.Open(sArtFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             memStream.SetLength(fStreamArt.Length);
             fStreamArt.Read(memStream.GetBuffer(), 0, (int)fStreamArt.Length);
             fStreamArt.Close();

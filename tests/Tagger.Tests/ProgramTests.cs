@@ -136,7 +136,8 @@ namespace Tagger.Tests
         {
             string mp3 = Copy("song.mp3");
             string front = Path.Combine(Data, "front.png");
-            Assert.True(TaggerUtil.AddArt(mp3, front));
+            using (File.Open(front, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(TaggerUtil.AddArt(mp3, front));
             Assert.False(TaggerUtil.AddArt(mp3, File.ReadAllBytes(Path.Combine(Data, "back.png"))));
             TagLib.IPicture[] pictures = TagLib.File.Create(mp3).Tag.Pictures;
             Assert.Equal(File.ReadAllBytes(front), Assert.Single(pictures).Data.Data);
