@@ -298,9 +298,8 @@ namespace Tagger
                     }
                 }
 
-                // Matches "M4A" anywhere in the upper-cased path, including folder names, not just
-                // the extension.
-                if (convertM4A && file.ToUpper().IndexOf("M4A") > -1)
+                // Only a file with the .m4a extension is converted.
+                if (convertM4A && file.ToUpper().EndsWith(".M4A"))
                 {
                     string tempFile = "";
                     // Tags are flushed to the M4A and kept in memory so they can be copied onto

@@ -121,9 +121,12 @@ namespace Tagger
                             sNewFileName += sFileName.Substring(pos, sFileName.Length - pos);
                         }
                         // Copy with overwrite then delete acts as a move that replaces any
-                        // existing file of that name.
-                        System.IO.File.Copy(sFileName, sNewFileName, true);
-                        System.IO.File.Delete(sFileName);
+                        // existing file of that name; a file already so named stays as it is.
+                        if (sNewFileName != sFileName)
+                        {
+                            System.IO.File.Copy(sFileName, sNewFileName, true);
+                            System.IO.File.Delete(sFileName);
+                        }
                         bSuccess = true;
 
                     }
@@ -244,7 +247,7 @@ namespace Tagger
                 {
                     // Only corrupt-file errors move on to the next type; any other exception
                     // escapes to the caller.
-                    Trace.WriteLine(mimeType + " failed");
+                    Trace.WriteLine(mimeType.MimeType + " failed");
                 }
             }
             return file;
@@ -278,7 +281,7 @@ namespace Tagger
             sWaveFileName = "";
             try
             {
-                Process p = new Process();
+                using Process p = new Process();
                 int pos = sFileName.LastIndexOf(".");
                 if (pos > -1)
                 {
@@ -289,8 +292,9 @@ namespace Tagger
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     p.Start();
-                    // Waits up to five minutes (300000 ms) for the decoder.
-                    p.WaitForExit(300000);
+                    // Waits up to five minutes (300000 ms) for the decoder, then stops it.
+                    if (!p.WaitForExit(300000))
+                        p.Kill(true);
                     if (p.ExitCode == 0)
                         bRetVal = true;
                     else
@@ -309,7 +313,7 @@ namespace Tagger
             sMP3FileName = "";
             try
             {
-                Process p = new Process();
+                using Process p = new Process();
                 int pos = sFileName.LastIndexOf(".");
                 if (pos > -1)
                 {
@@ -320,7 +324,8 @@ namespace Tagger
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     p.Start();
-                    p.WaitForExit(300000);
+                    if (!p.WaitForExit(300000))
+                        p.Kill(true);
                     if (p.ExitCode == 0)
                         bRetVal = true;
                     else
