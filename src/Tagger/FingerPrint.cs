@@ -41,7 +41,7 @@ namespace Tagger
                         if (sPUID.Length > 0)
                         {
                             TrackQueryParameters tqp = new TrackQueryParameters();
-                            tqp.Puid = sPUID.ToString();
+                            tqp.Puid = sPUID;
                             var tracks = Track.Query(tqp);
                             // Takes the first track that has a release list; the album and ASIN
                             // come from its first release only.

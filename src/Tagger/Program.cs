@@ -241,7 +241,7 @@ namespace Tagger
                                 }
                                 iArtCount++;
                             }
-                            mFile.Tag.Pictures = (TagLib.IPicture[])picArt;
+                            mFile.Tag.Pictures = picArt;
                             continue;
 
                         case "performers":

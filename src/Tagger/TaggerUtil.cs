@@ -170,7 +170,7 @@ namespace Tagger
                         TagLib.Picture picBackup = new TagLib.Picture(artContents);
 
                         TagLib.Picture[] picArt = { picBackup };
-                        file.Tag.Pictures = (TagLib.IPicture[])picArt;
+                        file.Tag.Pictures = picArt;
                         file.Save();
 
                         bSuccess = true;
@@ -197,7 +197,7 @@ namespace Tagger
                     TagLib.Picture picBackup = new TagLib.Picture(artContents);
 
                     TagLib.Picture[] picArt = { picBackup };
-                    file.Tag.Pictures = (TagLib.IPicture[])picArt;
+                    file.Tag.Pictures = picArt;
                     file.Save();
 
                     bSuccess = true;
