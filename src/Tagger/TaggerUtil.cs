@@ -101,16 +101,14 @@ namespace Tagger
                     {
                         bHadTags = true;
                         sNewFileName = "";
-                        string sTemp = sFileName;
                         // Backslash is preferred; forward slash is only used when the path has no
                         // backslash.
-                        int pos = sTemp.LastIndexOf("\\");
+                        int pos = sFileName.LastIndexOf("\\");
                         if (pos == -1)
-                            pos = sTemp.LastIndexOf("/");
+                            pos = sFileName.LastIndexOf("/");
                         if (pos != -1)
                         {
-                            sTemp = sFileName.Substring(0, pos + 1);
-                            sNewFileName = sTemp;
+                            sNewFileName = sFileName.Substring(0, pos + 1);
                         }
                         // Dots are stripped from the tag text, so the only dot left is the one
                         // added back with the extension.
